@@ -7,10 +7,12 @@ namespace DNGPacking.Class
     {
         public void DisplayException(string moduleName, System.Exception e)
         {
+            System.Windows.Forms.MessageBox.Show(e.Message, moduleName, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
         }
 
         public void DisplayErrMessage(string strTitle, string strMsg)
         {
+            System.Windows.Forms.MessageBox.Show(strMsg, strTitle, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
         }
 
         /// <summary>
@@ -24,6 +26,7 @@ namespace DNGPacking.Class
 
         public void DebugMessage(string strTitle, string strMsg)
         {
+            Console.WriteLine(strTitle + ": " + strMsg);
         }
 
         /// <summary>
@@ -41,16 +44,21 @@ namespace DNGPacking.Class
         /// </summary>
         public void Dump(String pTitle, Byte[] pBuffer, int uLen)
         {
+            Printf(pTitle);
             for (int i = 0; i < uLen; i++)
             {
                 if (i == 0 || (i % 16) == 0)
                 {
+                    Printf("\n");
                 }
+                Printf(String.Format("{0:X2} ", pBuffer[i]));
             }
+            Printf("\n");
         }
 
         public void Printf(String strText)
         {
+            Console.Write(strText);
         }
     }
 }
