@@ -826,7 +826,7 @@ namespace DNGLoader
                 // check also loader version, when the loader has to be upgraded first only the loaders go
                 if(MODULE_NeedToUpgradeLoaderFirst ())
                 {
-                    if(i > MODULE_2ND_LOADER)
+                    if(ucModule > MODULE_2ND_LOADER)
                         { continue; }
                 }
 
