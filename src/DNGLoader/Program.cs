@@ -29,7 +29,7 @@ namespace DNGLoader
         /// DNGLoader.exe &lt;camera address&gt; &lt;port&gt; &lt;package file&gt;. Returns 0 when the run got through.
         /// </summary>
         [STAThread]
-        static int Main(string[] args)
+        internal static int Main(string[] args)
         {
             mMsg        = new DispMsg();
             mModules    = new DNGModules();

@@ -22,7 +22,7 @@ namespace DNGCamera
     {
         private const string pcPrompt = "DNG# ";
 
-        static int Main(string[] args)
+        internal static int Main(string[] args)
         {
             string pcEnvFile = args[1];
             Dictionary<string, string> env = File.ReadAllLines(pcEnvFile).Where(l => l.Contains('='))
