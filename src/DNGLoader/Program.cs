@@ -121,7 +121,9 @@ namespace DNGLoader
                 nPos        += (int) mModules.MODULE_GetFileOffsetInFile(nIdx);
                 int nSize   = (int) mModules.MODULE_GetFileSizeInFile(nIdx);
                 if (nIdx == nModule) {
-                    return aucFile.Skip(nPos).Take(nSize).ToArray();
+                    byte[] aucPayload = new byte[nSize];
+                    Array.Copy(aucFile, nPos, aucPayload, 0, nSize);
+                    return aucPayload;
                 }
                 nPos        += nSize;
             }
