@@ -73,6 +73,7 @@ namespace DNGCamera
                     byte[] aucData = ReadBytes(stream, Convert.ToInt32(pcWords[2], 16));
                     pcAnswer = "## Total Size = 0x" + string.Format("{0:X8}", aucData.Length) + " = " + aucData.Length +
                                " Bytes, CRC32 = 0x" + string.Format("{0:X8}", Crc32.HashToUInt32(aucData));
+                    Console.WriteLine(pcAnswer);
                 } else if (pcLine.StartsWith("nand scrub")) {
                     Write(stream, "Really scrub this NAND flash? <y/N>");
                     Console.WriteLine("confirm: " + BitConverter.ToString(ReadBytes(stream, 2)));

@@ -32,8 +32,20 @@ namespace DNGLoader.Tests
                 }
             }
 
-            Assert.Equal(0, Program.Main(new[] { "127.0.0.1", pcPort, Path.Combine(pcDir, "sample.dng") }));
-            Assert.True(camera.Join(10000));
+            TextWriter console = Console.Out;
+            StringWriter log = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(log));
+            try {
+                Assert.Equal(0, Program.Main(new[] { "127.0.0.1", pcPort, Path.Combine(pcDir, "sample.dng") }));
+                Assert.True(camera.Join(10000));
+            } finally {
+                Console.SetOut(console);
+            }
+
+            // The camera got the kernel, the file system and the FPGA group that fits it
+            foreach (string pcCRC in new[] { "2D57DE13", "5C7A0357", "33750DE2" }) {
+                Assert.Contains("CRC32 = 0x" + pcCRC, log.ToString());
+            }
 
             string[] pcSaved = File.ReadAllLines(pcEnv);
             Assert.Contains("header_ver=2", pcSaved);
