@@ -49,14 +49,13 @@ namespace DNGLoader
                 }
                 BinaryReader br = new BinaryReader(new MemoryStream(aucFile));
                 br.ReadBytes(aucMagic.Length);
-                int nHeaderLen  = br.ReadInt32();
-                byte[] aucHeader= br.ReadBytes(nHeaderLen);
+                byte[] aucHeader= br.ReadBytes(br.ReadInt32());
                 int nPayloadPos = (int) br.BaseStream.Position;
 
                 using (TcpClient client = new TcpClient(args[0], int.Parse(args[1]))) {
                     mStream = client.GetStream();
                     ReadToPrompt(CMD_WAIT_MSEC);
-                    return Upgrade(aucFile, aucHeader, nHeaderLen, br, nPayloadPos);
+                    return Upgrade(aucFile, aucHeader, br, nPayloadPos);
                 }
             } catch (Exception e) {
                 mMsg.DisplayException("DNG Loader", e);
@@ -64,7 +63,7 @@ namespace DNGLoader
             }
         }
 
-        static int Upgrade(byte[] aucFile, byte[] aucHeader, int nHeaderLen, BinaryReader br, int nPayloadPos)
+        static int Upgrade(byte[] aucFile, byte[] aucHeader, BinaryReader br, int nPayloadPos)
         {
             mModules.MODULE_Init();
 
@@ -76,7 +75,7 @@ namespace DNGLoader
                 mModules.MODULE_ParseFPGAVerStr();
             }
 
-            if (mModules.MODULE_ParseFileHeader(aucHeader, nHeaderLen, false, true) != 0) {
+            if (mModules.MODULE_ParseFileHeader(aucHeader, aucHeader.Length, false, true) != 0) {
                 mMsg.DisplayErrMessage("DNG Loader", "The package does not fit this camera.");
                 return 1;
             }
@@ -85,7 +84,7 @@ namespace DNGLoader
                 if (mMsg.DisplayQuestion("DNG Loader", "The camera already has every module of this package. Upgrade anyway?") != DialogResult.Yes) {
                     return 1;
                 }
-                mModules.MODULE_ParseFileHeader(aucHeader, nHeaderLen, true, false);
+                mModules.MODULE_ParseFileHeader(aucHeader, aucHeader.Length, true, false);
             }
 
             if (mModules.MODULE_CRCCheck(br)) {
