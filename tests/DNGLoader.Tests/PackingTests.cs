@@ -21,6 +21,8 @@ namespace DNGLoader.Tests
 
             // Drop the top (sign) byte and the four padding bytes below it, then reverse
             Assert.Equal(aucBlock.Take(aucBlock.Length - 5).Reverse(), aucPlain);
+            // A last block too short to hold the padding adds nothing
+            Assert.Equal(aucPlain, new rsa_crypto().DoRSADecrypt(new[] { (byte) aucBlock.Length }.Concat(aucBlock).Concat(new byte[] { 1, 1 }).ToArray()));
         }
 
         [Fact]
@@ -82,6 +84,8 @@ namespace DNGLoader.Tests
             Assert.True(rules.IsVersionString(rules.MakeVersionString("1")));
             Assert.Equal("5", rules.GetGroupString("group=5"));
             Assert.True(rules.IsGroupString(rules.MakeGroupString("5")));
+            Assert.Equal(3, rules.GetIndexOfNthChar(2, '.', "1.2.3"));
+            Assert.Equal(-1, rules.GetIndexOfNthChar(3, '.', "1.2"));
 
             string pcConfig = "; [not a module]\n[Kernel]\nfile=k.bin\n\n<Notice>\n[FS]\nver=1.0.0.1\n";
             Assert.Equal(2, rules.GetModuleCount(new StreamReader(new MemoryStream(rules.GetByteFromString(pcConfig)))));

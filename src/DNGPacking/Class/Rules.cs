@@ -19,7 +19,7 @@ namespace DNGPacking.Class
 
         /// <summary>
         /// Returns the index of the nNth occurrence, or -1 when there are fewer. nNth of 0 returns
-        /// -1. Once a search misses, the next start index goes back to 0.
+        /// -1.
         /// </summary>
         public int GetIndexOfNthChar(int nNth, char cFind, string strText)
         {
@@ -27,6 +27,8 @@ namespace DNGPacking.Class
             for (int i = 0; i < nNth; i++)
             {
                 nNthIndex = strText.IndexOf(cFind, nNthIndex + 1, strText.Length - nNthIndex - 1);
+                if (nNthIndex == -1)
+                    break;
             }
 
             return nNthIndex;

@@ -55,11 +55,11 @@ namespace DNGPacking.Class
         }
 
         /// <summary>
-        /// Keeps the first Length - 4 bytes; the input must hold at least four bytes.
+        /// Keeps the first Length - 4 bytes; an input of four bytes or fewer gives none.
         /// </summary>
         static byte[] RemovePadding(byte[] data)
         {
-            byte[] result = new byte[data.Length - 4];
+            byte[] result = new byte[Math.Max(data.Length - 4, 0)];
             Array.Copy(data, result, result.Length);
             return result;
         }
