@@ -1,5 +1,5 @@
 /********************************************************************
-    Modules.cs
+    DNGModules.cs
     - DNG Loader with MTD Command
 *********************************************************************/
 
@@ -654,7 +654,7 @@ namespace DNGLoader
                 return -1;
                 }
 
-            System.DateTime labCreateTime = System.DateTime.FromFileTimeUtc (System.BitConverter.ToInt64 (pHeader, nPos)); nPos+=8;
+            System.DateTime createTime = System.DateTime.FromFileTimeUtc (System.BitConverter.ToInt64 (pHeader, nPos)); nPos+=8;
 
             byte ucModuleCnt = pHeader[nPos++];
             if(ucModuleCnt > MODULE_MAX)
@@ -718,9 +718,9 @@ namespace DNGLoader
             }
 
             int nMsgLen = (int) read_int (pHeader, nPos);    nPos+=4;
-            string labMessage    = string.Empty;
+            string pcMessage    = string.Empty;
             if (nMsgLen > 0) {
-                labMessage  = new System.Text.ASCIIEncoding().GetString(pHeader, nPos, nMsgLen);
+                pcMessage  = new System.Text.ASCIIEncoding().GetString(pHeader, nPos, nMsgLen);
                 nPos        = nPos + nMsgLen;
             }
 
@@ -736,18 +736,18 @@ namespace DNGLoader
 
             try {
                 //This is not work in debug environment, so need to patch
-                ApplicationDeployment labVersion = ApplicationDeployment.CurrentDeployment;
-                u32CurrentVersion = (UInt32) (((labVersion.CurrentVersion.Major & 0xFF) << 24) |
-                                            ((labVersion.CurrentVersion.Minor & 0xFF) << 16) |
-                                            ((labVersion.CurrentVersion.Build & 0xFF) <<  8) |
-                                            ((labVersion.CurrentVersion.Revision & 0xFF)));
+                ApplicationDeployment deployment = ApplicationDeployment.CurrentDeployment;
+                u32CurrentVersion = (UInt32) (((deployment.CurrentVersion.Major & 0xFF) << 24) |
+                                            ((deployment.CurrentVersion.Minor & 0xFF) << 16) |
+                                            ((deployment.CurrentVersion.Build & 0xFF) <<  8) |
+                                            ((deployment.CurrentVersion.Revision & 0xFF)));
             } catch {
                 //Shall lead the message to display
                 u32CurrentVersion = 0x10000000;
             }
 
             if (bWithMsg && (nMsgLen > 0) && (u32CurrentVersion <= u32MsgDispMaxVersion)) {
-                mMsg.DisplayMessage("Notice", labMessage);
+                mMsg.DisplayMessage("Notice", pcMessage);
             }
 
             //Use Group to Validation the module to upgrade, add new block of loaders for group
@@ -878,7 +878,7 @@ namespace DNGLoader
         {
             int nLen;
 
-            CRC32 labCrcCalcualtor = new CRC32();
+            CRC32 crcCalculator = new CRC32();
 
             for(int i=0; i<MODULE_MAX; i++) {
                 if (tFileHeader.tModules[i].ucModule != MODULE_INVALID) {
@@ -889,7 +889,7 @@ namespace DNGLoader
                     }
 
                     byte[] aucPayload = br.ReadBytes(nLen);
-                    UInt32 uVal = labCrcCalcualtor.GetCRC32(aucPayload, aucPayload.Length);
+                    UInt32 uVal = crcCalculator.GetCRC32(aucPayload, aucPayload.Length);
                     if(uVal != tFileHeader.tModules[i].uCRC)
                       {
                         mMsg.DebugMessage("Check CRC", "CRC Mismatch (0x" + string.Format("{0:X8}", uVal) + ":0x" + string.Format("{0:X8}", tFileHeader.tModules[i].uCRC) + "). Module (" + tFileHeader.tModules[i].ucModule + ")");

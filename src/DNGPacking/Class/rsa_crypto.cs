@@ -103,10 +103,10 @@ namespace DNGPacking.Class
                             // The key is read again on every block; the result is the same each
                             // time.
                             var pub = RSA.ExportParameters(false);
-                            BigInteger Exponenet = GetBig(pub.Exponent);
+                            BigInteger Exponent = GetBig(pub.Exponent);
                             BigInteger Modulus = GetBig(pub.Modulus);
 
-                            var resultBig = BigInteger.ModPow(encryptedData, Exponenet, Modulus);
+                            var resultBig = BigInteger.ModPow(encryptedData, Exponent, Modulus);
                             // ToByteArray is little endian and may carry a trailing sign byte; the
                             // last byte is dropped before the padding is removed.
                             byte[] result = resultBig.ToByteArray();
