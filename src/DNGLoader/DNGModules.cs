@@ -192,12 +192,12 @@ namespace DNGLoader
 
         private ushort read_short (byte[] pValue, int nPos)
             {
-            return (UInt16) System.BitConverter.ToInt16 (pValue, nPos);
+            return System.BitConverter.ToUInt16 (pValue, nPos);
             }
 
         private UInt32 read_int (byte[] pValue, int nPos)
             {
-            return (UInt32) System.BitConverter.ToInt32 (pValue, nPos);
+            return System.BitConverter.ToUInt32 (pValue, nPos);
             }
 
         private Int64 read_long (byte[] pValue, int nPos)
@@ -666,9 +666,7 @@ namespace DNGLoader
             
             for(int i=0; i<ucModuleCnt; i++)
             	{
-                ref tModule tModule = ref tFileHeader.tModules [ i];
-
-            	tModule.ucModule      = pHeader[nPos++];
+            	tFileHeader.tModules[i].ucModule     = pHeader[nPos++];
                 tFileHeader.tModules[i].uVersion     = read_int (pHeader, nPos);    nPos+=4;
                 tFileHeader.tModules[i].lCreateDate  = read_long(pHeader, nPos);    nPos+=8;
                 tFileHeader.tModules[i].uFileSize    = read_int (pHeader, nPos);    nPos+=4;
@@ -679,9 +677,7 @@ namespace DNGLoader
                     return -1;
                 }
                 if (tFileHeader.tModules[i].uCmdLength > 0) {
-                    System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
-
-                    tFileHeader.tModules[i].pcCmdList = asciiEncoding.GetString(pHeader, nPos, (int) tFileHeader.tModules[i].uCmdLength);
+                    tFileHeader.tModules[i].pcCmdList = Encoding.ASCII.GetString(pHeader, nPos, (int) tFileHeader.tModules[i].uCmdLength);
                 }
                 nPos+=(int)tFileHeader.tModules[i].uCmdLength;
 
@@ -720,7 +716,7 @@ namespace DNGLoader
             int nMsgLen = (int) read_int (pHeader, nPos);    nPos+=4;
             string pcMessage    = string.Empty;
             if (nMsgLen > 0) {
-                pcMessage  = new System.Text.ASCIIEncoding().GetString(pHeader, nPos, nMsgLen);
+                pcMessage  = Encoding.ASCII.GetString(pHeader, nPos, nMsgLen);
                 nPos        = nPos + nMsgLen;
             }
 
@@ -795,9 +791,7 @@ namespace DNGLoader
                             return -1;
                         }
                         if (tFileHeader.tModules[j].uCmdLength > 0) {
-                            System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
-
-                            tFileHeader.tModules[j].pcCmdList = asciiEncoding.GetString(pHeader, nPos, (int) tFileHeader.tModules[j].uCmdLength);
+                            tFileHeader.tModules[j].pcCmdList = Encoding.ASCII.GetString(pHeader, nPos, (int) tFileHeader.tModules[j].uCmdLength);
                         }
                         nPos+=(int)tFileHeader.tModules[j].uCmdLength;
                         tFileHeader.tModules[j].uCRC = read_int (pHeader, nPos); nPos+=4;
@@ -1097,11 +1091,9 @@ namespace DNGLoader
                 int nTotalCnt = pacList.Count();
                 for (int i = 0; i < nTotalCnt; i++)
                 {
-                    int dummyValue = 0;
-                    if (int.TryParse(pacList[i], out dummyValue))
+                    if (int.TryParse(pacList[i], out nTempVer))
                     {
                         mMsg.Printf ("===== FPGA Ver : " + pacList[i] + " ======\n");
-                        nTempVer = Int32.Parse(pacList[i]);
                         //A7S format 101
                         if (nTempVer / 1000 == 0) {
                             u32FpgaVer = (uint) ((nTempVer / 100) << 24 | (nTempVer % 100) << 16);

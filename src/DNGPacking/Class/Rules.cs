@@ -154,11 +154,9 @@ namespace DNGPacking.Class
         /// </summary>
         public void ExtractVersionNo(string strVersion, ref int[] ver)
         {
-            int idx = 0, nPos = -1, nFound = 0;
+            int nPos = 0, nFound = 0;
 
-            int new_idx = idx;
-            nPos = idx;
-            nFound = idx;
+            int new_idx = 0;
             for (int i = 0; i < ver.Length; i++)
                 ver[i] = 0;
 
@@ -364,7 +362,7 @@ namespace DNGPacking.Class
             for (int i = 0; i < (mGroupVerInfo.Count); i++)
             {
                 if (mGroupVerInfo[i].meId == eId)
-                    return (int)(mGroupVerInfo[i].mnVer % 16);
+                    return mGroupVerInfo[i].mnVer % 16;
             }
             mMsg.Printf("ERROR> Fail to get default group version from group (" + eId + ")\n");
 
@@ -376,7 +374,7 @@ namespace DNGPacking.Class
         /// </summary>
         public eGroups GetGroupFromDefaultVer(uint uVer)
         {
-            uint uVerCur = (uint)(((((uVer >> 16) & 0xffff) % 2) * 16) + ((uVer >> 8) & 0xff));
+            uint uVerCur = ((((uVer >> 16) & 0xffff) % 2) * 16) + ((uVer >> 8) & 0xff);
 
             for (int i = 0; i < (mGroupVerInfo.Count); i++)
             {

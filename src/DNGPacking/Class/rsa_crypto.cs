@@ -46,7 +46,7 @@ namespace DNGPacking.Class
             }
             // Setting the top bit of the first padding byte keeps the padding prefix from being
             // all zero.
-            padding[0] |= (byte)0x80;
+            padding[0] |= 0x80;
 
             byte[] result = new byte[data.Length + 4];
             Array.Copy(padding, result, 4);
