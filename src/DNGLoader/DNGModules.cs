@@ -85,10 +85,10 @@ namespace DNGLoader
 
         readonly string[] pacCommonEnv              = new string [4] { "header_ver", "vendor",      "product",  "model" };
         readonly string[] pacModuleEnv              = new string [5] { "file_ver",   "file_date",   "file_size","file_crc", "file_group" };
-        readonly int[]    anMaxFileSize             = new int [6] {128*1024, 384*1024, 3*1024*1024, 64*1024*1024, 9*1024*1024, 64*1024};
-        readonly string[] pcPowerOff                = new string [2] { "pbloader start", "pbloader exit" };
-        readonly string[] pacDelayCmd               = new string [6] { "nand erase 0x0 0x20000", "nand erase 0x20000", "nand erase 0x00280000", "nand erase 0x006C0000", "fpgaupgrade Program", "pbloader trans" };
-        readonly uint[]   auDelayCnt                = new uint [6] { 0, 0, 1000, 21000, 275000, 20000 };
+        readonly int[]    anMaxFileSize             = new int [MODULE_MAX] {128*1024, 384*1024, 3*1024*1024, 64*1024*1024, 9*1024*1024, 64*1024};
+        readonly string[] pcPowerOff                = new string [POWER_OFF_CMD] { "pbloader start", "pbloader exit" };
+        readonly string[] pacDelayCmd               = new string [MODULE_MAX] { "nand erase 0x0 0x20000", "nand erase 0x20000", "nand erase 0x00280000", "nand erase 0x006C0000", "fpgaupgrade Program", "pbloader trans" };
+        readonly uint[]   auDelayCnt                = new uint [MODULE_MAX] { 0, 0, 1000, 21000, 275000, 20000 };
 
         struct GroupVer {
             public readonly eGroups meId;
@@ -330,7 +330,7 @@ namespace DNGLoader
             }
             //
             // Print Header Per Module Env
-            for (i = 0; i < 6; i++) {
+            for (i = 0; i < MODULE_MAX; i++) {
                 acCmdList[nCmdCnt++]    = "printenv " + pacModuleEnv[0] + i;
                 acCmdList[nCmdCnt++]    = "printenv " + pacModuleEnv[1] + i;
                 acCmdList[nCmdCnt++]    = "printenv " + pacModuleEnv[2] + i;
@@ -970,7 +970,7 @@ namespace DNGLoader
         public int     MODULE_IsDelayNeedCmd(string pcCmd)
         {
             if (string.Compare(pcCmd, 0, pcNandScrub, 0, pcNandScrub.Length, true) == 0) {
-                return 3;
+                return MODULE_FILESYSTEM;
             }
 
             for (int i = 0; i < MODULE_MAX; i++) {
