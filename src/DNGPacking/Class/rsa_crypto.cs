@@ -92,13 +92,13 @@ namespace DNGPacking.Class
                                                         + Environment.NewLine + "Encrypted data size does not match with file information");
                                 len = DataToDec.Length - i;
                             }
-                            byte[] currentByte = new byte[len];
+                            byte[] currentBlock = new byte[len];
 
-                            Array.Copy(DataToDec, i, currentByte, 0, len);
+                            Array.Copy(DataToDec, i, currentBlock, 0, len);
                             i += len;
                             //NOTE: I am intentionally not using Big Endian here.
                             //This is NOT the normal RSA.
-                            BigInteger encryptedData = new BigInteger(currentByte);
+                            BigInteger encryptedData = new BigInteger(currentBlock);
 
                             // The key is read again on every block; the result is the same each
                             // time.
@@ -121,7 +121,7 @@ namespace DNGPacking.Class
                             Array.Reverse(tmp);
                             buffer.Write(tmp, 0, tmp.Length);
                             Array.Clear(tmp, 0, tmp.Length);
-                            Array.Clear(currentByte, 0, currentByte.Length);
+                            Array.Clear(currentBlock, 0, currentBlock.Length);
                         } while (i < DataToDec.Length);
                         return (buffer.ToArray());
                     }
